@@ -140,6 +140,11 @@ namespace dwcsrapihttpd
             get { return _running; }
         }
 
+        public bool logEnabled
+        {
+            set { _logEnabled = value; }
+        }
+
 
 
 
