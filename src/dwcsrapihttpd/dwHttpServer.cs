@@ -191,12 +191,12 @@ namespace dwcsrapihttpd
                             break;
 
                         case ("DELETE"):
-                            string filePath = GetPathFromHttpContext(context);
-
                             if (!_rapi.Connected)
                             {
                                 _rapi.Connect(true);
                             }
+                            string filePath = GetPathFromHttpContext(context);
+
                             if (_rapi.Connected)
                             {
                                 try
