@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using CommandLine.Utility;
 using dwcsrapihttpd;
 using Xunit;
@@ -69,7 +70,10 @@ public class ServerTests : IDisposable
             Assert.StartsWith("Running", program.StandardOutput.ReadLine());
             Assert.EndsWith("<cfg/>", Send("GET", "/Config/DWConfig.xml", "", _lastPort));
             program.StandardInput.WriteLine();
-            Assert.True(program.WaitForExit(10000));
+            // The output ends when the program exits
+            Task<string> rest = program.StandardOutput.ReadToEndAsync();
+            Assert.True(rest.Wait(30000));
+            Assert.Contains("Stopped", rest.Result);
         }
     }
 
