@@ -49,11 +49,7 @@ namespace OpenNETCF.Desktop.Communication
 
         public bool DevicePresent
         {
-            get
-            {
-                string root = Environment.GetEnvironmentVariable("RAPI_DEVICE_ROOT");
-                return !string.IsNullOrEmpty(root) && Directory.Exists(root);
-            }
+            get { return Directory.Exists(Environment.GetEnvironmentVariable("RAPI_DEVICE_ROOT")); }
         }
 
         public bool Connected
