@@ -204,10 +204,11 @@ public class ArgumentsTests
     [Fact]
     public void ParsesEachParameterForm()
     {
-        Arguments arguments = new Arguments(new[] { "-port", "8090", "--log=yes", "/folder:\"\\My Folder\"", "-quiet" });
+        Arguments arguments = new Arguments(new[] { "-port", "8090", "--log=yes", "/folder:\"\\My Folder\"", "-quiet", "-base", "C:\\Base" });
         Assert.Equal("8090", arguments["port"]);
         Assert.Equal("yes", arguments["log"]);
         Assert.Equal("\\My Folder", arguments["folder"]);
         Assert.Equal("true", arguments["quiet"]);
+        Assert.Equal("C:\\Base", arguments["base"]);
     }
 }

@@ -27,8 +27,11 @@ namespace CommandLine.Utility {
             //   /param4=happy -param5 '--=nice=--'
             foreach (string Txt in Args) {
                 // Look for new parameters (-,/ or --) and a
-                // possible enclosed value (=,:)
-                Parts = Spliter.Split(Txt, 3);
+                // possible enclosed value (=,:); anything else is a value
+                if (Regex.IsMatch(Txt, @"^-{1,2}|^/"))
+                    Parts = Spliter.Split(Txt, 3);
+                else
+                    Parts = new string[] { Txt };
 
                 switch (Parts.Length) {
                 // Found a value (for the last parameter 
