@@ -385,22 +385,22 @@ namespace dwcsrapihttpd
 
             Stream input = context.Request.InputStream;
 
-            Encoding encoding = context.Request.ContentEncoding;
-            StreamReader reader = new System.IO.StreamReader(input, encoding);
-
-            string s = reader.ReadToEnd();
-            System.IO.File.WriteAllText(tmpFilename, s);
+            using (Stream tmp = System.IO.File.Create(tmpFilename))
+            {
+                input.CopyTo(tmp);
+            }
 
             try
             {
                 if (!_rapi.Connected)
                 {
+                    input.Close();
+                    System.IO.File.Delete(tmpFilename);
                     return false;
                 }
                 _rapi.CopyFileToDevice(tmpFilename, filePath, true);
 
                 input.Close();
-                reader.Close();
                 System.IO.File.Delete(tmpFilename);
             }
 

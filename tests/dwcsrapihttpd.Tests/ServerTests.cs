@@ -50,7 +50,8 @@ public class ServerTests : IDisposable
         using (TcpClient client = new TcpClient("localhost", port == 0 ? _port : port))
         using (Stream stream = client.GetStream())
         {
-            byte[] request = Encoding.UTF8.GetBytes(method + " " + path + " HTTP/1.1\r\nHost: localhost\r\nConnection: close\r\n"
+            // One byte a char, so that a body can hold any bytes
+            byte[] request = Encoding.GetEncoding(28591).GetBytes(method + " " + path + " HTTP/1.1\r\nHost: localhost\r\nConnection: close\r\n"
                 + "Content-Length: " + body.Length + "\r\n\r\n" + body);
             stream.Write(request, 0, request.Length);
             return new StreamReader(stream).ReadToEnd();
@@ -97,6 +98,8 @@ public class ServerTests : IDisposable
     {
         Assert.StartsWith("HTTP/1.1 200", Send("PUT", "/Config/New.xml", "<new/>"));
         Assert.Equal("<new/>", Read(Config + "New.xml"));
+        Assert.StartsWith("HTTP/1.1 200", Send("PUT", "/Config/New.bin", "\u00ff\u00fe\u0000\u0080"));
+        Assert.Equal(new byte[] { 0xff, 0xfe, 0x00, 0x80 }, File.ReadAllBytes(Path.Combine(_device, Config + "New.bin")));
     }
 
     [Fact]
