@@ -225,6 +225,7 @@ namespace dwcsrapihttpd
             {
                 if (_logEnabled)
                     _log.RecordMessage(ex, Log.MessageType.Error);
+                ((HttpListenerContext)listenerContext).Response.Abort();
             }
         }
 
@@ -353,6 +354,7 @@ namespace dwcsrapihttpd
                     }
                     catch (RAPIException ex)
                     {
+                        System.IO.File.Delete(tmpFilename);
                         SendStatus(context, 404, "");
                         if (_logEnabled)
                             _log.RecordMessage(ex, Log.MessageType.Error);
@@ -482,6 +484,7 @@ namespace dwcsrapihttpd
                 {
                     _log.RecordMessage("No RAPI connection", Log.MessageType.Informational);
                 }
+                return ret;
             }
             else
             {
@@ -580,6 +583,7 @@ namespace dwcsrapihttpd
                 {
                     _log.RecordMessage("No RAPI connection", Log.MessageType.Informational);
                 }
+                return ret;
             }
             else
             {
