@@ -235,7 +235,7 @@ namespace dwcsrapihttpd
             if (statusDesc.Length > 0)
             {
                 byte[] buf = System.Text.Encoding.UTF8.GetBytes(Messages.FormatErrorMessageBody(statusCode, statusDesc));
-                context.Response.ContentLength64 = (long)buf.Length;
+                context.Response.ContentLength64 = buf.Length;
                 using (Stream s = context.Response.OutputStream)
                 {
                     s.Write(buf, 0, buf.Length);
@@ -251,7 +251,7 @@ namespace dwcsrapihttpd
             if (statusMsg.Length > 0)
             {
                 byte[] buf = System.Text.Encoding.UTF8.GetBytes(statusMsg);
-                context.Response.ContentLength64 = (long)buf.Length;
+                context.Response.ContentLength64 = buf.Length;
                 using (Stream s = context.Response.OutputStream)
                 {
                     s.Write(buf, 0, buf.Length);
@@ -270,11 +270,11 @@ namespace dwcsrapihttpd
 
             _baseFolder = getDWInstallPath();
 
-            string relativePath = CollapseDotSegments(Regex.Replace(urlParts[0], (@"\/"), (@"\")));
+            string relativePath = CollapseDotSegments(Regex.Replace(urlParts[0], @"\/", @"\"));
 
             string filePath = _baseFolder + relativePath;
 
-            return Regex.Replace(filePath, (@"\/"), (@"\"));
+            return Regex.Replace(filePath, @"\/", @"\");
         }
 
         private static string CollapseDotSegments(string path)
@@ -342,7 +342,7 @@ namespace dwcsrapihttpd
                         byte[] buf = System.IO.File.ReadAllBytes(tmpFilename);
 
 
-                        context.Response.ContentLength64 = (long)buf.Length;
+                        context.Response.ContentLength64 = buf.Length;
 
                         using (Stream s = context.Response.OutputStream)
                         {
