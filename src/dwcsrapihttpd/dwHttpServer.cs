@@ -150,12 +150,10 @@ namespace dwcsrapihttpd
 
 
 
-        void ProcessRequest(object listenerContext)
+        void ProcessRequest(HttpListenerContext context)
         {
             try
             {
-                HttpListenerContext context = (HttpListenerContext)listenerContext;
-
                 if (!_rapi.DevicePresent)
                 {
 
@@ -225,7 +223,7 @@ namespace dwcsrapihttpd
             {
                 if (_logEnabled)
                     _log.RecordMessage(ex, Log.MessageType.Error);
-                ((HttpListenerContext)listenerContext).Response.Abort();
+                context.Response.Abort();
             }
         }
 
