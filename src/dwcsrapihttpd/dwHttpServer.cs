@@ -486,8 +486,8 @@ namespace dwcsrapihttpd
             }
             else
             {
-                string configSourcePath = _dwStoredConfigFolder;
-                string configTargetPath = getDWInstallPath() + _dwConfigFolder;
+                string storedConfigPath = _dwStoredConfigFolder;
+                string liveConfigPath = getDWInstallPath() + _dwConfigFolder;
 
                 try
                 {
@@ -495,31 +495,31 @@ namespace dwcsrapihttpd
                     string targetFilePath;
                     string fileName;
 
-                    sourceFilePath = configSourcePath + _dwConfigFile;
+                    sourceFilePath = storedConfigPath + _dwConfigFile;
 
                     if (_rapi.DeviceFileExists(sourceFilePath))
                     {
 
                         // First, delete profiles on target
 
-                        FileList targetFileList = _rapi.EnumFiles(configTargetPath + @"\Profiles\*.xml");
+                        FileList targetFileList = _rapi.EnumFiles(liveConfigPath + @"\Profiles\*.xml");
 
                         foreach (FileInformation fileInfo in targetFileList)
                         {
                             fileName = fileInfo.FileName;
-                            targetFilePath = configTargetPath + @"\Profiles\" + fileName;
+                            targetFilePath = liveConfigPath + @"\Profiles\" + fileName;
                             _rapi.DeleteDeviceFile(targetFilePath);
                         }
 
                         // And then copy profiles
 
-                        FileList sourceFileList = _rapi.EnumFiles(configSourcePath + @"\Profiles\*.xml");
+                        FileList sourceFileList = _rapi.EnumFiles(storedConfigPath + @"\Profiles\*.xml");
 
                         foreach (FileInformation fileInfo in sourceFileList)
                         {
                             fileName = fileInfo.FileName;
-                            sourceFilePath = configSourcePath + @"\Profiles\" + fileName;
-                            targetFilePath = configTargetPath + @"\Profiles\" + fileName;
+                            sourceFilePath = storedConfigPath + @"\Profiles\" + fileName;
+                            targetFilePath = liveConfigPath + @"\Profiles\" + fileName;
 
 
                             _rapi.CopyFileOnDevice(sourceFilePath, targetFilePath, true);
@@ -528,18 +528,18 @@ namespace dwcsrapihttpd
 
                         // Overwrite DWConfig.xml
 
-                        targetFilePath = configTargetPath + _dwConfigFile;
-                        sourceFilePath = configSourcePath + _dwConfigFile;
+                        targetFilePath = liveConfigPath + _dwConfigFile;
+                        sourceFilePath = storedConfigPath + _dwConfigFile;
 
                         _rapi.CopyFileOnDevice(sourceFilePath, targetFilePath, true);
 
                         ret = true;
 
-                        sourceFilePath = configSourcePath + _dwStartupConfigFile;
+                        sourceFilePath = storedConfigPath + _dwStartupConfigFile;
 
                         if (_rapi.DeviceFileExists(sourceFilePath))
                         {
-                            targetFilePath = configTargetPath + _dwStartupConfigFile;
+                            targetFilePath = liveConfigPath + _dwStartupConfigFile;
                             _rapi.CopyFileOnDevice(sourceFilePath, targetFilePath, true);
                         }
                     }
@@ -585,8 +585,8 @@ namespace dwcsrapihttpd
             }
             else
             {
-                string configSourcePath = _dwStoredConfigFolder;
-                string configTargetPath = getDWInstallPath() + _dwConfigFolder;
+                string storedConfigPath = _dwStoredConfigFolder;
+                string liveConfigPath = getDWInstallPath() + _dwConfigFolder;
                 string sourceFilePath;
                 string targetFilePath;
                 string fileName;
@@ -594,57 +594,57 @@ namespace dwcsrapihttpd
 
                 try
                 {
-                    sourceFilePath = configTargetPath + _dwConfigFile;
+                    sourceFilePath = liveConfigPath + _dwConfigFile;
 
                     if (_rapi.DeviceFileExists(sourceFilePath))
                     {
 
                         // First, clear anything thats there
-                        if (!_rapi.DeviceFileExists(configSourcePath))
+                        if (!_rapi.DeviceFileExists(storedConfigPath))
                         {
-                            _rapi.CreateDeviceDirectory(configSourcePath);
+                            _rapi.CreateDeviceDirectory(storedConfigPath);
                         }
-                        if (!_rapi.DeviceFileExists(configSourcePath + _dwProfilesFolder))
+                        if (!_rapi.DeviceFileExists(storedConfigPath + _dwProfilesFolder))
                         {
-                            _rapi.CreateDeviceDirectory(configSourcePath + _dwProfilesFolder);
+                            _rapi.CreateDeviceDirectory(storedConfigPath + _dwProfilesFolder);
                             createdDir = true;
                         }
 
                         if (!createdDir)
                         {
-                            FileList targetFileList = _rapi.EnumFiles(configSourcePath + @"\Profiles\*.xml");
+                            FileList targetFileList = _rapi.EnumFiles(storedConfigPath + @"\Profiles\*.xml");
 
                             foreach (FileInformation fileInfo in targetFileList)
                             {
                                 fileName = fileInfo.FileName;
-                                targetFilePath = configSourcePath + @"\Profiles\" + fileName;
+                                targetFilePath = storedConfigPath + @"\Profiles\" + fileName;
                                 _rapi.DeleteDeviceFile(targetFilePath);
                             }
                         }
 
                         // Copy DWConfig.xml
 
-                        targetFilePath = configSourcePath + _dwConfigFile;
+                        targetFilePath = storedConfigPath + _dwConfigFile;
 
                         _rapi.CopyFileOnDevice(sourceFilePath, targetFilePath, true);
 
                         // Now copy profiles
 
-                        FileList sourceFileList = _rapi.EnumFiles(configTargetPath + @"\Profiles\*.xml");
+                        FileList sourceFileList = _rapi.EnumFiles(liveConfigPath + @"\Profiles\*.xml");
 
                         foreach (FileInformation fileInfo in sourceFileList)
                         {
                             fileName = fileInfo.FileName;
-                            sourceFilePath = configTargetPath + @"\Profiles\" + fileName;
-                            targetFilePath = configSourcePath + @"\Profiles\" + fileName;
+                            sourceFilePath = liveConfigPath + @"\Profiles\" + fileName;
+                            targetFilePath = storedConfigPath + @"\Profiles\" + fileName;
 
                             _rapi.CopyFileOnDevice(sourceFilePath, targetFilePath, true);
                         }
 
                         ret = true;
 
-                        sourceFilePath = configTargetPath + _dwStartupConfigFile;
-                        targetFilePath = configSourcePath + _dwStartupConfigFile;
+                        sourceFilePath = liveConfigPath + _dwStartupConfigFile;
+                        targetFilePath = storedConfigPath + _dwStartupConfigFile;
                         if (_rapi.DeviceFileExists(targetFilePath))
                         {
                            _rapi.DeleteDeviceFile(targetFilePath);
